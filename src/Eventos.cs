@@ -20,7 +20,7 @@ namespace TieMark {
             return null;
         }
 
-        public static void Registrar(string tipo, int sessao, string usuario, Dictionary<string, object> detalhe) {
+        public static void Registrar(string tipo, int sessao, string usuario = null, Dictionary<string, object> detalhe = null) {
             var ev = new Dictionary<string, object> { { "tipo", tipo }, { "em", Programa.Agora } };
             if (sessao >= 0) ev["sessao"] = sessao;
             if (!string.IsNullOrEmpty(usuario)) ev["usuario"] = usuario;

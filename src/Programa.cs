@@ -10,18 +10,18 @@ namespace TieMark {
         public const string NomeServico = "TieMark";
         public const string NomeExibicao = "TieMark - Marca d'agua (PrireVel)";
         public static readonly string PastaInstalacao =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "PrireVel\\TieMark");
+            Path.Combine(Environment.ExpandEnvironmentVariables("%ProgramFiles%"), "PrireVel\\TieMark");
         public static readonly string PastaDadosPai =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PrireVel");
         public static readonly string PastaDados = Path.Combine(PastaDadosPai, "TieMark");
         public const int ComandoParar = 200;
 
         /// <summary>
-        /// Opens the current process only to read its module path and disposes it straight away;
-        /// this is the full path of the running executable.
+        /// The full path of the running executable: the entry assembly's file, which is this
+        /// program even when a runtime host started it.
         /// </summary>
         public static string Exe {
-            get { using (var p = Process.GetCurrentProcess()) return p.MainModule.FileName; }
+            get { return System.Reflection.Assembly.GetEntryAssembly().Location; }
         }
         public static long Agora {
             // Whole seconds since the Unix epoch in UTC, truncated. For example, 1.7 billion

@@ -25,7 +25,7 @@ namespace TieMark {
                 }
             } catch { return null; }
         }
-        public static long LerLong(string nome, long padrao) {
+        public static long LerLong(string nome, long padrao = 0) {
             long v; return long.TryParse(Ler(nome), out v) ? v : padrao;
         }
         public static void Gravar(string nome, string valor) {

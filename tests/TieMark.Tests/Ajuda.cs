@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TieMark.Tests {
+    // Chave de painel de teste, registro limpo e o TieMark.exe rodado como o usuário roda.
+    static class Ajuda {
+        public static readonly RSA Chave = new RSACryptoServiceProvider(2048);
+
+        public static string ChavePublica() {
+            var p = Chave.ExportParameters(false);
+            return Json.Gerar(new Dictionary<string, object> { { "n", Convert.ToBase64String(p.Modulus) }, { "e", Convert.ToBase64String(p.Exponent) } });
+        }
+
+        public static string Assinar(byte[] dados) {
+            return Convert.ToBase64String(Chave.SignData(dados, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+
+        public static byte[] Politica(string pc, long emitido, string marca = "{\"opacidade\":30}") {
+            return Encoding.UTF8.GetBytes("{\"v\":1,\"pc\":\"" + pc + "\",\"versao\":7,\"emitido\":" + emitido + ",\"marca\":" + marca + "}");
+        }
+
+        // Registro e pasta de dados como numa máquina sem o TieMark, com a chave de teste.
+        public static void Limpar() {
+            Reg.ApagarTudo();
+            Directory.CreateDirectory(Programa.PastaDados);
+            File.Delete(Path.Combine(Programa.PastaDados, "fila.jsonl"));
+            Reg.Gravar("ChavePublica", ChavePublica());
+        }
+
+        public static string Exe { get { return Path.Combine(Path.GetDirectoryName(typeof(Ajuda).Assembly.Location), "TieMark.exe"); } }
+
+        public static Process Iniciar(string argumentos) {
+            var psi = new ProcessStartInfo(Exe, argumentos) {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8
+            };
+            return Process.Start(psi);
+        }
+
+        public static string Rodar(string argumentos, out int codigo, int segundos = 120) {
+            using (var p = Iniciar(argumentos)) {
+                string saida = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                Assert.True(p.WaitForExit(segundos * 1000), "TieMark " + argumentos + " não terminou");
+                codigo = p.ExitCode;
+                return saida;
+            }
+        }
+
+        public static List<Dictionary<string, object>> Fila() {
+            var f = Path.Combine(Programa.PastaDados, "fila.jsonl");
+            var l = new List<Dictionary<string, object>>();
+            if (File.Exists(f)) foreach (var linha in File.ReadAllLines(f)) if (linha != "") l.Add(Json.Ler(linha));
+            return l;
+        }
+    }
+}
