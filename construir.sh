@@ -8,6 +8,7 @@ if ! dpkg -s $pacotes >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $pacotes >/dev/null
 fi
+gcc -shared -fPIC -O2 -o stubs/windows/libwin32.so stubs/windows/win32.c -lX11 -lXext -lXi -ldl -lpthread
 dotnet build src/TieMark.csproj -c Release -nologo -v q
 [ "${1:-}" = testes ] || exit 0
 
