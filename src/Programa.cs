@@ -17,11 +17,11 @@ namespace TieMark {
         public const int ComandoParar = 200;
 
         /// <summary>
-        /// The full path of the running executable: the entry assembly's file, which is this
-        /// program even when a runtime host started it.
+        /// The full path of this program's executable: the file of the assembly that holds this
+        /// class, also when a runtime host started it.
         /// </summary>
         public static string Exe {
-            get { return System.Reflection.Assembly.GetEntryAssembly().Location; }
+            get { return typeof(Programa).Assembly.Location; }
         }
         public static long Agora {
             // Whole seconds since the Unix epoch in UTC, truncated. For example, 1.7 billion

@@ -1,0 +1,91 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace TieMark.Tests {
+    // Marca e janela numa tela Xvfb, pelo substituto do Windows.
+    public class TelaTestes {
+        static int PixelsClaros() {
+            string png = Path.Combine(Path.GetTempPath(), "tiemark-tela.png");
+            Process.Start("import", "-window root \"" + png + "\"").WaitForExit();
+            using (var b = new Bitmap(png)) {
+                int n = 0;
+                for (int x = 0; x < b.Width; x += 2) for (int y = 0; y < b.Height; y += 2)
+                    if (b.GetPixel(x, y).G > 60) n++;
+                return n;
+            }
+        }
+
+        static bool Esperar(Func<bool> condicao, int segundos) {
+            for (var fim = DateTime.Now.AddSeconds(segundos); DateTime.Now < fim; Thread.Sleep(250)) if (condicao()) return true;
+            return condicao();
+        }
+
+        [Fact]
+        public void TesteMostraAMarcaESai() {
+            var antes = DateTime.Now;
+            using (var p = Ajuda.Iniciar("/teste 3")) {
+                Assert.True(p.WaitForExit(30000));
+                Assert.Equal(0, p.ExitCode);
+            }
+            Assert.InRange((DateTime.Now - antes).TotalSeconds, 3, 30);
+        }
+
+        [Fact]
+        public void OverlaySegueAConfiguracaoEReforcaNoPrint() {
+            Ajuda.Limpar();
+            using (var k = Registry.LocalMachine.CreateSubKey(Reg.Base)) k.SetValue("Opacidade", 60, RegistryValueKind.DWord);
+            var p = Ajuda.Iniciar("/overlay ana");
+            try {
+                Assert.True(Esperar(() => PixelsClaros() > 2000, 20), "a marca não apareceu");
+                int normal = PixelsClaros();
+
+                Process.Start("xdotool", "key Print").WaitForExit();
+                Assert.True(Esperar(() => Ajuda.Fila().Any(e => (string)e["tipo"] == "print" && (string)e["usuario"] == "ana"), 10));
+
+                // Política assinada com a marca desligada: as camadas somem.
+                string erro;
+                var b = Ajuda.Politica(Reg.Id(), Programa.Agora, "{\"ativa\":false,\"opacidade\":60}");
+                Assert.NotNull(Configuracao.Aplicar(Convert.ToBase64String(b), Ajuda.Assinar(b), out erro));
+                Assert.True(Esperar(() => PixelsClaros() < normal / 10, 10), "a marca não saiu");
+                Assert.False(p.HasExited);
+            } finally {
+                p.Kill();
+                Ajuda.Limpar();
+            }
+        }
+
+        [Fact]
+        public void SemTerminalAbreAJanela() {
+            var psi = new ProcessStartInfo("setsid", "-w mono \"" + Ajuda.Exe + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var p = Process.Start(psi)) {
+                try {
+                    Assert.True(Esperar(() => {
+                        var x = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true });
+                        return x.StandardOutput.ReadToEnd().Contains("\"TieMark " + Programa.Versao);
+                    }, 20));
+                } finally { Process.Start("pkill", "-f \"^mono " + Ajuda.Exe + "$\"").WaitForExit(); }
+            }
+        }
+
+        [Fact]
+        public void BotaoDaJanelaRodaOModoEMostraASaida() {
+            string pasta = Path.Combine(Path.GetTempPath(), "tiemark-janela");
+            if (Directory.Exists(pasta)) Directory.Delete(pasta, true);
+            using (var caixa = new TextBox()) {
+                caixa.CreateControl();
+                Janela.Rodar("/amostra", pasta, caixa);
+                Assert.True(Esperar(() => { Application.DoEvents(); return caixa.Text.Contains("(código de saída"); }, 60));
+                Assert.Contains("Amostras gravadas", caixa.Text);
+                Assert.Contains("(código de saída 0)", caixa.Text);
+                Assert.True(File.Exists(Path.Combine(pasta, "amostra_clara.png")));
+            }
+        }
+    }
+}
