@@ -10,6 +10,7 @@ if ! dpkg -s $pacotes >/dev/null 2>&1; then
 fi
 gcc -shared -fPIC -O2 -o stubs/windows/libwin32.so stubs/windows/win32.c -lX11 -lXext -lXi -ldl -lpthread
 dotnet build src/TieMark.csproj -c Release -nologo -v q
+dotnet build stubs/painel/Painel.csproj -c Release -nologo -v q
 [ "${1:-}" = testes ] || exit 0
 
 dotnet build tests/TieMark.Tests/TieMark.Tests.csproj -c Release -nologo -v q
