@@ -53,6 +53,39 @@ namespace TieMark.Tests {
             }
         }
 
+        public static string Comando(string exe, string argumentos) {
+            using (var p = Process.Start(new ProcessStartInfo(exe, argumentos) { UseShellExecute = false, RedirectStandardOutput = true })) {
+                string s = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return s;
+            }
+        }
+
+        public static int Executar(string exe, string argumentos) {
+            using (var p = Process.Start(new ProcessStartInfo(exe, argumentos) { UseShellExecute = false, RedirectStandardOutput = true })) {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        public static bool Esperar(Func<bool> condicao, int segundos) {
+            for (var fim = DateTime.Now.AddSeconds(segundos); DateTime.Now < fim; System.Threading.Thread.Sleep(250)) if (condicao()) return true;
+            return condicao();
+        }
+
+        public static string Windows { get { return Environment.GetEnvironmentVariable("TIEMARK_WINDOWS"); } }
+
+        // Sem serviço, sem sessões, sem a pasta de instalação: a máquina antes do TieMark.
+        public static void RemoverServico() {
+            foreach (var p in Process.GetProcesses())
+                try { if (p.Id != Process.GetCurrentProcess().Id && p.ProcessName == "TieMark") p.Kill(); } catch { }
+            Comando("sc.exe", "delete TieMark");
+            File.Delete(Path.Combine(Windows, "sessoes"));
+            if (Directory.Exists(Programa.PastaInstalacao)) Directory.Delete(Programa.PastaInstalacao, true);
+            Limpar();
+        }
+
         public static List<Dictionary<string, object>> Fila() {
             var f = Path.Combine(Programa.PastaDados, "fila.jsonl");
             var l = new List<Dictionary<string, object>>();

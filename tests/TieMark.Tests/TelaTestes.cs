@@ -22,11 +22,6 @@ namespace TieMark.Tests {
             }
         }
 
-        static bool Esperar(Func<bool> condicao, int segundos) {
-            for (var fim = DateTime.Now.AddSeconds(segundos); DateTime.Now < fim; Thread.Sleep(250)) if (condicao()) return true;
-            return condicao();
-        }
-
         [Fact]
         public void TesteMostraAMarcaESai() {
             var antes = DateTime.Now;
@@ -43,17 +38,17 @@ namespace TieMark.Tests {
             using (var k = Registry.LocalMachine.CreateSubKey(Reg.Base)) k.SetValue("Opacidade", 60, RegistryValueKind.DWord);
             var p = Ajuda.Iniciar("/overlay ana");
             try {
-                Assert.True(Esperar(() => PixelsClaros() > 2000, 20), "a marca não apareceu");
+                Assert.True(Ajuda.Esperar(() => PixelsClaros() > 2000, 20), "a marca não apareceu");
                 int normal = PixelsClaros();
 
                 Process.Start("xdotool", "key Print").WaitForExit();
-                Assert.True(Esperar(() => Ajuda.Fila().Any(e => (string)e["tipo"] == "print" && (string)e["usuario"] == "ana"), 10));
+                Assert.True(Ajuda.Esperar(() => Ajuda.Fila().Any(e => (string)e["tipo"] == "print" && (string)e["usuario"] == "ana"), 10));
 
                 // Política assinada com a marca desligada: as camadas somem.
                 string erro;
                 var b = Ajuda.Politica(Reg.Id(), Programa.Agora, "{\"ativa\":false,\"opacidade\":60}");
                 Assert.NotNull(Configuracao.Aplicar(Convert.ToBase64String(b), Ajuda.Assinar(b), out erro));
-                Assert.True(Esperar(() => PixelsClaros() < normal / 10, 10), "a marca não saiu");
+                Assert.True(Ajuda.Esperar(() => PixelsClaros() < normal / 10, 10), "a marca não saiu");
                 Assert.False(p.HasExited);
             } finally {
                 p.Kill();
@@ -66,7 +61,7 @@ namespace TieMark.Tests {
             var psi = new ProcessStartInfo("setsid", "-w mono \"" + Ajuda.Exe + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             using (var p = Process.Start(psi)) {
                 try {
-                    Assert.True(Esperar(() => {
+                    Assert.True(Ajuda.Esperar(() => {
                         var x = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true });
                         return x.StandardOutput.ReadToEnd().Contains("\"TieMark " + Programa.Versao);
                     }, 20));
@@ -81,7 +76,7 @@ namespace TieMark.Tests {
             using (var caixa = new TextBox()) {
                 caixa.CreateControl();
                 Janela.Rodar("/amostra", pasta, caixa);
-                Assert.True(Esperar(() => { Application.DoEvents(); return caixa.Text.Contains("(código de saída"); }, 60));
+                Assert.True(Ajuda.Esperar(() => { Application.DoEvents(); return caixa.Text.Contains("(código de saída"); }, 60));
                 Assert.Contains("Amostras gravadas", caixa.Text);
                 Assert.Contains("(código de saída 0)", caixa.Text);
                 Assert.True(File.Exists(Path.Combine(pasta, "amostra_clara.png")));
