@@ -78,8 +78,8 @@ namespace TieMark.Tests {
 
         // Sem serviço, sem sessões, sem a pasta de instalação: a máquina antes do TieMark.
         public static void RemoverServico() {
-            foreach (var p in Process.GetProcesses())
-                try { if (p.Id != Process.GetCurrentProcess().Id && p.ProcessName == "TieMark") p.Kill(); } catch { }
+            // Sob o Mono, os outros processos se chamam "mono": acha-se o TieMark.exe pela linha de comando.
+            Executar("pkill", "-9 -f TieMark\\.exe");
             Comando("sc.exe", "delete TieMark");
             File.Delete(Path.Combine(Windows, "sessoes"));
             if (Directory.Exists(Programa.PastaInstalacao)) Directory.Delete(Programa.PastaInstalacao, true);

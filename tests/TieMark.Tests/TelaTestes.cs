@@ -65,7 +65,7 @@ namespace TieMark.Tests {
                         var x = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true });
                         return x.StandardOutput.ReadToEnd().Contains("\"TieMark " + Programa.Versao);
                     }, 20));
-                } finally { Process.Start("pkill", "-f \"^mono " + Ajuda.Exe + "$\"").WaitForExit(); }
+                } finally { Ajuda.Executar("pkill", "-f TieMark\\.exe"); }
             }
         }
 
