@@ -20,7 +20,7 @@ if [ -z "${DISPLAY:-}" ]; then
     xvfb=$!
     trap 'kill $xvfb 2>/dev/null' EXIT
     export DISPLAY=:97
-    sleep 1
+    for _ in $(seq 50); do xwininfo -root >/dev/null 2>&1 && break; sleep 0.2; done
 fi
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
 set +e

@@ -18,7 +18,7 @@ namespace TieMark
         private Cfg cfg;
         private string desenhado;
         private DateTime reforcoAte = DateTime.MinValue;
-        private bool visiveis = true, printAnterior;
+        private bool visiveis = true, printAnterior, mostrada;
 
         public Controlador(string usuario, int segundos, bool protegido)
         {
@@ -76,7 +76,6 @@ namespace TieMark
             short tecla = Nativo.GetAsyncKeyState(Nativo.VK_SNAPSHOT);
             bool print = (tecla & 1) != 0 || ((tecla & 0x8000) != 0 && !printAnterior);
             printAnterior = (tecla & 0x8000) != 0;
-            bool antes = Reforcada;
             if (print)
             {
                 reforcoAte = DateTime.Now.AddSeconds(cfg.PrintSegundos);
@@ -84,9 +83,12 @@ namespace TieMark
                 if (cfg.PrintRegistrar && Nativo.ProcessIdToSessionId(Process.GetCurrentProcess().Id, out sessao))
                     Eventos.Registrar("print", sessao, usuario);
             }
+            // O reforço começa no print e acaba sozinho: a troca é vista aqui, na volta seguinte.
+            bool reforcada = Reforcada, trocou = reforcada != mostrada;
+            mostrada = reforcada;
             foreach (var c in camadas)
             {
-                if (c.ConferirIntegridade() || Reforcada != antes) c.Mostrar(Reforcada);
+                if (c.ConferirIntegridade() || trocou) c.Mostrar(reforcada);
                 c.PorCima();
             }
         }
