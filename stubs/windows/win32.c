@@ -316,8 +316,16 @@ static Display *tela(void) {
     return dpy;
 }
 
-/* Janela em camadas: a de topo do Form, o estilo estendido e a filha onde a marca é pintada. */
-typedef struct { Window h, topo, tinta; int estilo; } Camada;
+/* Janela em camadas: a de topo do Form, o estilo estendido, a filha onde a marca é pintada, a cópia
+ * do bitmap (ARGB), onde está, e o fundo lido e a máscara da última pintura. */
+typedef struct {
+    Window h, topo, tinta;
+    int estilo, x, y, w, h_, gx, gy;
+    unsigned constante;
+    uint32_t *argb;
+    char *mascara;
+    XImage *fundo;
+} Camada;
 static Camada camadas[64];
 static int ncamadas;
 
@@ -379,6 +387,9 @@ int SetWindowLongW(void *hwnd, int indice, int valor) {
     if (c && indice == -20) {   /* GWL_EXSTYLE */
         r = c->estilo; c->estilo = valor;
         if (valor & 0x8) XRaiseWindow(dpy, c->topo);   /* WS_EX_TOPMOST */
+        if (valor & 0x20)   /* WS_EX_TRANSPARENT: o mouse passa para as janelas de baixo */
+            XShapeCombineRectangles(dpy, c->topo, ShapeInput, 0, 0, NULL, 0, ShapeSet, Unsorted);
+        else XShapeCombineMask(dpy, c->topo, ShapeInput, 0, 0, None, ShapeSet);
         XFlush(dpy);
     }
     pthread_mutex_unlock(&trava);
@@ -398,6 +409,9 @@ BOOL ShowWindow(void *hwnd, int comando) {
     return antes;
 }
 
+static void pintar(Camada *c);
+static int mudou_embaixo(Camada *c);
+
 BOOL SetWindowPos(void *hwnd, void *depois, int x, int y, int cx, int cy, int flags) {
     pthread_mutex_lock(&trava);
     Camada *c = camada(hwnd);
@@ -406,6 +420,7 @@ BOOL SetWindowPos(void *hwnd, void *depois, int x, int y, int cx, int cy, int fl
         if (!(flags & 0x1) && cx > 0 && cy > 0) XResizeWindow(dpy, c->topo, cx, cy);   /* SWP_NOSIZE */
         if (flags & 0x40) XMapWindow(dpy, c->topo);                          /* SWP_SHOWWINDOW */
         if (depois == (void *)(intptr_t)-1) { c->estilo |= 0x8; XRaiseWindow(dpy, c->topo); }   /* HWND_TOPMOST */
+        if (mudou_embaixo(c)) pintar(c);   /* a mistura acompanha o que está embaixo */
         XFlush(dpy);
     }
     pthread_mutex_unlock(&trava);
@@ -444,74 +459,95 @@ typedef struct { int x, y; } PONTO;
 typedef struct { int cx, cy; } TAMANHO;
 typedef struct { unsigned char BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; } BLEND;
 
+/* Lê o que está embaixo (a camada sai do caminho enquanto a tela é lida), mistura o bitmap pelo alfa,
+ * pinta o resultado na filha e recorta a janela aos pixels da marca. */
+static void pintar(Camada *c) {
+    int scr = DefaultScreen(dpy), w = c->w, h = c->h_;
+    if (!c->tinta) {
+        c->tinta = XCreateSimpleWindow(dpy, c->topo, 0, 0, w, h, 0, 0, 0);
+        XMapRaised(dpy, c->tinta);
+    }
+    XMoveResizeWindow(dpy, c->topo, c->x, c->y, w, h);
+    XMoveResizeWindow(dpy, c->tinta, 0, 0, w, h);
+    XRaiseWindow(dpy, c->tinta);
+    XShapeCombineRectangles(dpy, c->topo, ShapeBounding, 0, 0, NULL, 0, ShapeSet, Unsorted);
+    XSync(dpy, False);
+    usleep(30000);
+    int sw = DisplayWidth(dpy, scr), sh = DisplayHeight(dpy, scr);
+    c->gx = c->x < 0 ? 0 : c->x; c->gy = c->y < 0 ? 0 : c->y;
+    int gw = (c->x + w > sw ? sw : c->x + w) - c->gx, gh = (c->y + h > sh ? sh : c->y + h) - c->gy;
+    if (c->fundo) XDestroyImage(c->fundo);
+    c->fundo = gw > 0 && gh > 0 ? XGetImage(dpy, RootWindow(dpy, scr), c->gx, c->gy, gw, gh, AllPlanes, ZPixmap) : NULL;
+    XImage *img = XCreateImage(dpy, DefaultVisual(dpy, scr), DefaultDepth(dpy, scr), ZPixmap, 0,
+                               malloc((size_t)w * h * 4), w, h, 32, 0);
+    int linha = (w + 7) / 8;
+    free(c->mascara);
+    c->mascara = calloc((size_t)linha * h, 1);
+    for (int y = 0; y < h; y++)
+        for (int x = 0; x < w; x++) {
+            uint32_t p = c->argb[(size_t)y * w + x];
+            unsigned a = (p >> 24) * c->constante / 255;
+            int fx = c->x + x - c->gx, fy = c->y + y - c->gy;
+            unsigned long f = c->fundo && fx >= 0 && fy >= 0 && fx < c->fundo->width && fy < c->fundo->height ? XGetPixel(c->fundo, fx, fy) : 0;
+            unsigned long r = 0;
+            for (int k = 0; k < 24; k += 8)
+                r |= (unsigned long)((((p >> k) & 0xFF) * a + ((f >> k) & 0xFF) * (255 - a)) / 255) << k;
+            XPutPixel(img, x, y, r);
+            if (a > 0) c->mascara[y * linha + x / 8] |= 1 << (x % 8);
+        }
+    Pixmap pm = XCreatePixmap(dpy, c->tinta, w, h, DefaultDepth(dpy, scr));
+    GC gc = XCreateGC(dpy, pm, 0, NULL);
+    XPutImage(dpy, pm, gc, img, 0, 0, 0, 0, w, h);
+    XSetWindowBackgroundPixmap(dpy, c->tinta, pm);
+    XClearWindow(dpy, c->tinta);
+    Pixmap bits = XCreateBitmapFromData(dpy, c->topo, c->mascara, w, h);
+    XShapeCombineMask(dpy, c->topo, ShapeBounding, 0, 0, bits, ShapeSet);
+    XFreePixmap(dpy, bits);
+    XFreeGC(dpy, gc);
+    XFreePixmap(dpy, pm);
+    XDestroyImage(img);
+    XFlush(dpy);
+}
+
+/* Algo mudou embaixo (uma janela abriu, repintou)? Compara, fora da marca, a tela com o fundo lido. */
+static int mudou_embaixo(Camada *c) {
+    if (!c->argb || !c->fundo) return 0;
+    XImage *agora = XGetImage(dpy, DefaultRootWindow(dpy), c->gx, c->gy, c->fundo->width, c->fundo->height, AllPlanes, ZPixmap);
+    int r = 0, linha = (c->w + 7) / 8;
+    for (int y = 0; agora && !r && y < agora->height; y += 8)
+        for (int x = 0; !r && x < agora->width; x += 8) {
+            int lx = c->gx + x - c->x, ly = c->gy + y - c->y;
+            if (!(c->mascara[ly * linha + lx / 8] & (1 << (lx % 8)))) r = XGetPixel(agora, x, y) != XGetPixel(c->fundo, x, y);
+        }
+    if (agora) XDestroyImage(agora);
+    return r;
+}
+
 BOOL UpdateLayeredWindow(void *hwnd, void *dcDestino, PONTO *pos, TAMANHO *tam, DC *origem, PONTO *ptOrigem,
                          int chave, BLEND *blend, int flags) {
     int (*travar)(void *, void *, unsigned, int, BitmapData *) = gdiplus("GdipBitmapLockBits");
     int (*destravar)(void *, BitmapData *) = gdiplus("GdipBitmapUnlockBits");
     BitmapData bd;
     (void)dcDestino; (void)chave; (void)flags;
-    if (!origem || origem->tipo != DC_MEMORIA || !origem->bitmap || !travar || !destravar) return 0;
+    if (!origem || origem->tipo != DC_MEMORIA || !origem->bitmap || !travar || !destravar || tam->cx <= 0 || tam->cy <= 0) return 0;
     if (travar(origem->bitmap, NULL, 1, 0x26200A, &bd) != 0) return 0;   /* leitura, 32bpp ARGB */
     pthread_mutex_lock(&trava);
     Camada *c = camada(hwnd);
-    BOOL ok = 0;
-    int w = tam->cx, h = tam->cy, x0 = ptOrigem ? ptOrigem->x : 0, y0 = ptOrigem ? ptOrigem->y : 0;
-    if (c && w > 0 && h > 0) {
-        int scr = DefaultScreen(dpy);
-        Window raiz = RootWindow(dpy, scr);
-        if (!c->tinta) {
-            c->tinta = XCreateSimpleWindow(dpy, c->topo, 0, 0, w, h, 0, 0, 0);
-            XMapRaised(dpy, c->tinta);
-        }
-        XMoveResizeWindow(dpy, c->topo, pos->x, pos->y, w, h);
-        XMoveResizeWindow(dpy, c->tinta, 0, 0, w, h);
-        XRaiseWindow(dpy, c->tinta);
-        /* o que está embaixo: a camada sai do caminho enquanto a tela é lida */
-        XShapeCombineRectangles(dpy, c->topo, ShapeBounding, 0, 0, NULL, 0, ShapeSet, Unsorted);
-        XSync(dpy, False);
-        usleep(30000);
-        int sw = DisplayWidth(dpy, scr), sh = DisplayHeight(dpy, scr);
-        int gx = pos->x < 0 ? 0 : pos->x, gy = pos->y < 0 ? 0 : pos->y;
-        int gw = (pos->x + w > sw ? sw : pos->x + w) - gx, gh = (pos->y + h > sh ? sh : pos->y + h) - gy;
-        XImage *fundo = gw > 0 && gh > 0 ? XGetImage(dpy, raiz, gx, gy, gw, gh, AllPlanes, ZPixmap) : NULL;
-        XImage *img = XCreateImage(dpy, DefaultVisual(dpy, scr), DefaultDepth(dpy, scr), ZPixmap, 0,
-                                   malloc((size_t)w * h * 4), w, h, 32, 0);
-        int linha = (w + 7) / 8;
-        char *mascara = calloc((size_t)linha * h, 1);
-        unsigned constante = blend ? blend->SourceConstantAlpha : 255;
+    if (c) {
+        int w = tam->cx, h = tam->cy, x0 = ptOrigem ? ptOrigem->x : 0, y0 = ptOrigem ? ptOrigem->y : 0;
+        free(c->argb);
+        c->argb = malloc((size_t)w * h * 4);
         for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++) {
-                int sx = x + x0, sy = y + y0;
-                uint32_t p = sx < (int)bd.Width && sy < (int)bd.Height
-                    ? ((uint32_t *)((char *)bd.Scan0 + (size_t)sy * bd.Stride))[sx] : 0;
-                unsigned a = (p >> 24) * constante / 255;
-                int fx = pos->x + x - gx, fy = pos->y + y - gy;
-                unsigned long f = fundo && fx >= 0 && fy >= 0 && fx < gw && fy < gh ? XGetPixel(fundo, fx, fy) : 0;
-                unsigned long r = 0;
-                for (int k = 0; k < 24; k += 8)
-                    r |= (unsigned long)((((p >> k) & 0xFF) * a + ((f >> k) & 0xFF) * (255 - a)) / 255) << k;
-                XPutPixel(img, x, y, r);
-                if (a > 0) mascara[y * linha + x / 8] |= 1 << (x % 8);
-            }
-        destravar(origem->bitmap, &bd);
-        Pixmap pm = XCreatePixmap(dpy, c->tinta, w, h, DefaultDepth(dpy, scr));
-        GC gc = XCreateGC(dpy, pm, 0, NULL);
-        XPutImage(dpy, pm, gc, img, 0, 0, 0, 0, w, h);
-        XSetWindowBackgroundPixmap(dpy, c->tinta, pm);
-        XClearWindow(dpy, c->tinta);
-        Pixmap bits = XCreateBitmapFromData(dpy, c->topo, mascara, w, h);
-        XShapeCombineMask(dpy, c->topo, ShapeBounding, 0, 0, bits, ShapeSet);
-        XFreePixmap(dpy, bits);
-        XFreeGC(dpy, gc);
-        XFreePixmap(dpy, pm);
-        XDestroyImage(img);
-        if (fundo) XDestroyImage(fundo);
-        free(mascara);
-        XFlush(dpy);
-        ok = 1;
-    } else destravar(origem->bitmap, &bd);
+            for (int x = 0; x < w; x++)
+                c->argb[(size_t)y * w + x] = x + x0 < (int)bd.Width && y + y0 < (int)bd.Height
+                    ? ((uint32_t *)((char *)bd.Scan0 + (size_t)(y + y0) * bd.Stride))[x + x0] : 0;
+        c->x = pos->x; c->y = pos->y; c->w = w; c->h_ = h;
+        c->constante = blend ? blend->SourceConstantAlpha : 255;
+        pintar(c);
+    }
+    destravar(origem->bitmap, &bd);
     pthread_mutex_unlock(&trava);
-    return ok;
+    return c != NULL;
 }
 
 /* Teclado pelo XInput2 (eventos crus na raiz): 0x8000 = em baixo, 1 = apertada desde a última consulta. */
