@@ -15,7 +15,7 @@ dotnet build stubs/painel/Painel.csproj -c Release -nologo -v q
 
 dotnet build tests/TieMark.Tests/TieMark.Tests.csproj -c Release -nologo -v q
 . stubs/windows/env.sh
-if [ -z "${DISPLAY:-}" ]; then
+if ! xwininfo -root >/dev/null 2>&1; then   # sem tela X utilizável: uma Xvfb só para os testes
     Xvfb :97 -screen 0 1280x800x24 -nolisten tcp >/dev/null 2>&1 &
     xvfb=$!
     trap 'kill $xvfb 2>/dev/null' EXIT
