@@ -11,14 +11,14 @@ using Xunit;
 namespace TieMark.Tests {
     // Marca e janela numa tela Xvfb, pelo substituto do Windows.
     public class TelaTestes {
-        static int PixelsClaros() {
+        // Brilho médio (verde, 0-255) de uma amostra da tela.
+        static double Brilho() {
             string png = Path.Combine(Path.GetTempPath(), "tiemark-tela.png");
-            Process.Start("import", "-window root \"" + png + "\"").WaitForExit();
+            Ajuda.Executar("import", "-window root \"" + png + "\"");
             using (var b = new Bitmap(png)) {
-                int n = 0;
-                for (int x = 0; x < b.Width; x += 2) for (int y = 0; y < b.Height; y += 2)
-                    if (b.GetPixel(x, y).G > 60) n++;
-                return n;
+                double soma = 0; int n = 0;
+                for (int x = 0; x < b.Width; x += 2) for (int y = 0; y < b.Height; y += 2, n++) soma += b.GetPixel(x, y).G;
+                return soma / n;
             }
         }
 
@@ -35,20 +35,23 @@ namespace TieMark.Tests {
         [Fact]
         public void OverlaySegueAConfiguracaoEReforcaNoPrint() {
             Ajuda.Limpar();
-            using (var k = Registry.LocalMachine.CreateSubKey(Reg.Base)) k.SetValue("Opacidade", 60, RegistryValueKind.DWord);
+            // Configuração local: opacidade 10%, e 15% por 5 s depois de um print.
+            using (var k = Registry.LocalMachine.CreateSubKey(Reg.Base)) k.SetValue("Opacidade", 10, RegistryValueKind.DWord);
             var p = Ajuda.Iniciar("/overlay ana");
             try {
-                Assert.True(Ajuda.Esperar(() => PixelsClaros() > 2000, 20), "a marca não apareceu");
-                int normal = PixelsClaros();
+                Assert.True(Ajuda.Esperar(() => Brilho() > 0.3, 20), "a marca não apareceu");
+                double normal = Brilho();
 
-                Process.Start("xdotool", "key Print").WaitForExit();
+                Ajuda.Executar("xdotool", "key Print");
+                Assert.True(Ajuda.Esperar(() => Brilho() > normal * 1.25, 3), "o print não reforçou a marca");
                 Assert.True(Ajuda.Esperar(() => Ajuda.Fila().Any(e => (string)e["tipo"] == "print" && (string)e["usuario"] == "ana"), 10));
+                Assert.True(Ajuda.Esperar(() => Brilho() < normal * 1.1, 10), "o reforço não acabou");
 
                 // Política assinada com a marca desligada: as camadas somem.
                 string erro;
-                var b = Ajuda.Politica(Reg.Id(), Programa.Agora, "{\"ativa\":false,\"opacidade\":60}");
+                var b = Ajuda.Politica(Reg.Id(), Programa.Agora, "{\"ativa\":false}");
                 Assert.NotNull(Configuracao.Aplicar(Convert.ToBase64String(b), Ajuda.Assinar(b), out erro));
-                Assert.True(Ajuda.Esperar(() => PixelsClaros() < normal / 10, 10), "a marca não saiu");
+                Assert.True(Ajuda.Esperar(() => Brilho() < normal / 10, 10), "a marca não saiu");
                 Assert.False(p.HasExited);
             } finally {
                 p.Kill();
