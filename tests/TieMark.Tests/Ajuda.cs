@@ -36,38 +36,31 @@ namespace TieMark.Tests {
 
         public static string Exe { get { return Path.Combine(Path.GetDirectoryName(typeof(Ajuda).Assembly.Location), "TieMark.exe"); } }
 
-        public static Process Iniciar(string argumentos) {
-            var psi = new ProcessStartInfo(Exe, argumentos) {
+        public static Process Iniciar(string argumentos) { return Iniciar(Exe, argumentos); }
+
+        static Process Iniciar(string exe, string argumentos) {
+            var psi = new ProcessStartInfo(exe, argumentos) {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8
             };
             return Process.Start(psi);
         }
 
-        public static string Rodar(string argumentos, out int codigo, int segundos = 120) {
-            using (var p = Iniciar(argumentos)) {
+        public static string Rodar(string argumentos, out int codigo) { return Rodar(Exe, argumentos, out codigo); }
+
+        // Roda até o fim (no máximo 2 min) e devolve o que escreveu, saída e erros.
+        public static string Rodar(string exe, string argumentos, out int codigo) {
+            using (var p = Iniciar(exe, argumentos)) {
                 string saida = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                Assert.True(p.WaitForExit(segundos * 1000), "TieMark " + argumentos + " não terminou");
+                Assert.True(p.WaitForExit(120000), exe + " " + argumentos + " não terminou");
                 codigo = p.ExitCode;
                 return saida;
             }
         }
 
-        public static string Comando(string exe, string argumentos) {
-            using (var p = Process.Start(new ProcessStartInfo(exe, argumentos) { UseShellExecute = false, RedirectStandardOutput = true })) {
-                string s = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return s;
-            }
-        }
+        public static string Comando(string exe, string argumentos) { int codigo; return Rodar(exe, argumentos, out codigo); }
 
-        public static int Executar(string exe, string argumentos) {
-            using (var p = Process.Start(new ProcessStartInfo(exe, argumentos) { UseShellExecute = false, RedirectStandardOutput = true })) {
-                p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return p.ExitCode;
-            }
-        }
+        public static int Executar(string exe, string argumentos) { int codigo; Rodar(exe, argumentos, out codigo); return codigo; }
 
         public static bool Esperar(Func<bool> condicao, int segundos) {
             for (var fim = DateTime.Now.AddSeconds(segundos); DateTime.Now < fim; System.Threading.Thread.Sleep(250)) if (condicao()) return true;
