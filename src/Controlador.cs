@@ -31,7 +31,7 @@ namespace TieMark
                 camadas.Add(c);
                 c.Show();
             }
-            Desenhar();
+            Desenhar(Configuracao.Atual());
             relogio.Tick += Tique;
             relogio.Start();
         }
@@ -41,9 +41,9 @@ namespace TieMark
         // O texto leva data e hora; a chave junta o minuto e a configuração inteira.
         private string Chave(Cfg c) { return DateTime.Now.ToString("dd/MM/yyyy HH:mm") + Json.Gerar(c); }
 
-        private void Desenhar()
+        private void Desenhar(Cfg atual)
         {
-            cfg = Configuracao.Atual();
+            cfg = atual;
             desenhado = Chave(cfg);
             string texto = Overlay.Texto(usuario, cfg.TextoExtra);
             foreach (var c in camadas)
@@ -59,7 +59,8 @@ namespace TieMark
         private void Tique(object s, EventArgs e)
         {
             if (DateTime.Now >= fim) { ExitThread(); return; }
-            if (Chave(Configuracao.Atual()) != desenhado) Desenhar();
+            var atual = Configuracao.Atual();
+            if (Chave(atual) != desenhado) Desenhar(atual);
 
             // Com proteção, a marca aparece só enquanto a configuração a prevê ligada.
             bool ver = !protegido || cfg.MarcaLigada();
