@@ -86,9 +86,8 @@ namespace TieMark {
                 Servidor.Post(servidor, Reg.Ler("Pin"), "/agente/v1/evento",
                     new Dictionary<string, object> { { "eventos", evs } }, token, timeoutMs, out st);
                 if (st == 200) return true;
-                // On a 401 response the batch is dropped rather than requeued. Other failures put
-                // it back at the end of the queue.
-                if (st != 401) Devolver(evs);
+                // Any other answer puts the batch back at the end of the queue.
+                Devolver(evs);
                 return false;
             } catch (Exception e) { Log.Gravar("envio imediato falhou: " + e.Message); Devolver(evs); return false; }
         }

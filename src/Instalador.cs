@@ -263,10 +263,12 @@ namespace TieMark
                         Reg.Gravar(x, null);
                     Reg.Gravar("Servidor", Json.Str(conf, "servidor"));
                     Reg.Gravar("ChavePublica", chaveNova);
-                    Reg.Gravar("Pin", Json.Str(conf, "pinSha256"));
                     Reg.Gravar("ChaveRegistro", Json.Str(conf, "chave"));
                 }
                 else if (string.IsNullOrEmpty(Reg.Ler("Token")) && Json.Str(conf, "chave") != null) Reg.Gravar("ChaveRegistro", Json.Str(conf, "chave"));
+                // The pin is written on every install with a conf, so a certificate rotated on the
+                // same panel is pinned too.
+                Reg.Gravar("Pin", Json.Str(conf, "pinSha256"));
             }
             Reg.Id();
 
@@ -490,7 +492,9 @@ namespace TieMark
                 { "eventos", new object[] { new Dictionary<string, object> { { "tipo", "servico_iniciado" }, { "em", Programa.Agora } } } }
             };
             var ss = Servidor.Post(serv, pin, "/agente/v1/sinal", sinal, token, 15000, out hs);
-            T(hs == 200, "sinal aceito (HTTP " + hs + ")");
+            T(hs == 200 && Json.Str(ss, "config") != null, "sinal aceito (HTTP " + hs + ")");
+            // Without the signed config, none of the checks below can run.
+            if (hs != 200 || Json.Str(ss, "config") == null) return 1;
             var cfgBytes = Convert.FromBase64String(Json.Str(ss, "config"));
             var sig = Convert.FromBase64String(Json.Str(ss, "assinatura"));
             T(Assinatura.Verificar(cfgBytes, sig, chavePub), "assinatura RSA do servidor confere no .NET (RSACng)");

@@ -41,8 +41,10 @@ namespace TieMark {
             psi.UseShellExecute = false; psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
             using (var p = Process.Start(psi)) {
-                // Stdout is read fully before stderr. The result is the two texts concatenated.
-                string s = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                // Stderr is read alongside stdout, so a full error pipe cannot block the tool. The
+                // result is the two texts concatenated, stdout first.
+                var erros = p.StandardError.ReadToEndAsync();
+                string s = p.StandardOutput.ReadToEnd() + erros.Result;
                 p.WaitForExit(60000);
                 // If the process has not exited within 60 s, the code is -1.
                 codigo = p.HasExited ? p.ExitCode : -1;

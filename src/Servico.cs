@@ -189,7 +189,8 @@ namespace TieMark
                     // At logoff the session can no longer be queried, so the user comes from the
                     // cache filled in Verificar. It is null if no pass ever saw a user in that
                     // session.
-                    usuariosSessao.TryGetValue(id, out usuario);
+                    lock (trava)
+                        usuariosSessao.TryGetValue(id, out usuario);
                     Eventos.Registrar("sessao_logoff", id, usuario);
                 }
             }
@@ -399,8 +400,10 @@ namespace TieMark
                                 // retirada — só a identidade; registra de novo em 1 h.
                                 Log.Gravar("token recusado pelo servidor (PC removido do painel?). A marca continua com a última configuração.");
                                 // Clearing the token makes the next pass try Servidor.Registrar
-                                // again. The current configuration stays in force.
+                                // again. The current configuration stays in force, and the
+                                // events taken go back to the queue.
                                 Reg.Gravar("Token", null);
+                                Eventos.Devolver(eventos);
                                 espera = 3600;
                             }
                             else

@@ -57,6 +57,11 @@ namespace TieMark.Tests {
             Assert.True(Ajuda.Esperar(() => Reg.LerLong("UltimoSinalOk") > 0, 30), "sem sinal aceito");
             Assert.NotNull(Reg.Ler("Token"));
             Assert.Null(Reg.Ler("ChaveRegistro"));
+            // Certificado do painel trocado: reinstalar com o pin novo grava o pin e mantém a identidade.
+            File.WriteAllText(Conf, File.ReadAllText(Conf).Replace("{\"servidor\"", "{\"pinSha256\":\"AB:CD:12\",\"servidor\""));
+            Assert.Contains("Já instalado e rodando", Ajuda.Rodar("/instalar \"" + Conf + "\"", out codigo));
+            Assert.Equal("AB:CD:12", Reg.Ler("Pin"));
+            Assert.NotNull(Reg.Ler("Token"));
             Assert.Equal(20, Configuracao.Atual().Opacidade);
             string eventos = Path.Combine(pasta, "eventos.jsonl");
             Assert.True(Ajuda.Esperar(() => File.Exists(eventos) && File.ReadAllText(eventos).Contains("servico_iniciado"), 10));

@@ -30,6 +30,11 @@ namespace TieMark.Tests {
             Assert.True(File.Exists(Path.Combine(Programa.PastaInstalacao, "TieMark.exe")));
             Assert.Equal("0.6.0", Reg.Ler("VersaoInstalada"));
             Assert.Contains("Já instalado e rodando", Instalar());
+
+            // Uma ferramenta que escreve muito erro (mais que o buffer do pipe) não trava o instalador.
+            var rodar = System.Threading.Tasks.Task.Run(() => Seguranca.Rodar("sh", "-c \"seq 50000 >&2; echo ok\""));
+            Assert.True(rodar.Wait(30000), "Seguranca.Rodar travou");
+            Assert.StartsWith("ok", rodar.Result);
         }
 
         [Fact]
