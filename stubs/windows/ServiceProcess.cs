@@ -25,7 +25,10 @@ namespace System.ServiceProcess
         public static ServiceControllerStatus Ler(string nome)
         {
             string f = Path.Combine(Pasta(nome), "estado");
-            string[] p = File.Exists(f) ? File.ReadAllText(f).Trim().Split(' ') : new[] { "Stopped" };
+            // Quem grava (Gravar ou o sc.exe) trunca antes de escrever: um estado vazio é lido de novo.
+            string t = "";
+            for (int i = 0; i < 50 && File.Exists(f) && (t = File.ReadAllText(f).Trim()) == ""; i++) Thread.Sleep(20);
+            string[] p = t != "" ? t.Split(' ') : new[] { "Stopped" };
             var s = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), p[0]);
             return s != ServiceControllerStatus.Stopped && (p.Length < 2 || !Directory.Exists("/proc/" + p[1])) ? ServiceControllerStatus.Stopped : s;
         }
