@@ -17,18 +17,18 @@ namespace System.ServiceProcess
 
         public static void Gravar(string nome, string estado)
         {
-            string d = Pasta(nome);
-            if (Directory.Exists(d)) File.WriteAllText(Path.Combine(d, "estado"), estado + " " + Process.GetCurrentProcess().Id + "\n");
+            string d = Pasta(nome), f = Path.Combine(d, "estado");
+            if (!Directory.Exists(d)) return;
+            // Grava ao lado e troca pelo nome: quem lê vê o estado velho ou o novo, nunca um arquivo vazio.
+            File.WriteAllText(f + ".novo", estado + " " + Process.GetCurrentProcess().Id + "\n");
+            File.Replace(f + ".novo", f, null);
         }
 
         // Running ou StartPending de um processo que já não existe é Stopped (o serviço caiu).
         public static ServiceControllerStatus Ler(string nome)
         {
             string f = Path.Combine(Pasta(nome), "estado");
-            // Quem grava (Gravar ou o sc.exe) trunca antes de escrever: um estado vazio é lido de novo.
-            string t = "";
-            for (int i = 0; i < 50 && File.Exists(f) && (t = File.ReadAllText(f).Trim()) == ""; i++) Thread.Sleep(20);
-            string[] p = t != "" ? t.Split(' ') : new[] { "Stopped" };
+            string[] p = File.Exists(f) ? File.ReadAllText(f).Trim().Split(' ') : new[] { "Stopped" };
             var s = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), p[0]);
             return s != ServiceControllerStatus.Stopped && (p.Length < 2 || !Directory.Exists("/proc/" + p[1])) ? ServiceControllerStatus.Stopped : s;
         }
