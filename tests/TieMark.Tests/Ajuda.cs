@@ -51,7 +51,8 @@ namespace TieMark.Tests {
         // Roda até o fim (no máximo 2 min) e devolve o que escreveu, saída e erros.
         public static string Rodar(string exe, string argumentos, out int codigo) {
             using (var p = Iniciar(exe, argumentos)) {
-                string saida = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                var erros = p.StandardError.ReadToEndAsync();
+                string saida = p.StandardOutput.ReadToEnd() + erros.Result;
                 Assert.True(p.WaitForExit(120000), exe + " " + argumentos + " não terminou");
                 codigo = p.ExitCode;
                 return saida;
