@@ -1,131 +1,63 @@
 using System;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
+using System.Collections.Generic;
 
 namespace TieMark {
-    internal class Cfg {
-        public bool Ativa = true;
-        public long Ate;
-        public int Opacidade = 5;
-        public int Fonte;
-        public int OpacidadePrint = 15;
-        public int PrintSegundos = 5;
-        public bool PrintRegistrar = true;
-        public int Densidade = 100;
-        public string TextoExtra = "";
-        public string SessaoModo = "registrar";
-        public int SessaoMinutos = 30;
-        public bool BloquearTroca;
-        public int Intervalo = 120;
-        public long Versao;
-        public long Emitido;
-        public bool DoServidor;
+    // Vale a ultima configuracao assinada guardada no registro.
+    static class Configuracao {
+        static readonly object trava = new object();
+        static string cacheBruto, ultimoErro;
+        static Cfg cache;
 
-        // atualizacao: vem dentro da propria politica, assinada com ela
-        public string AtualizaVersao;
-        public string AtualizaSha;
+        public static Cfg Atual() {
+            lock (trava) {
+                string b64 = Reg.Ler("ConfigAssinada"), sig = Reg.Ler("ConfigAssinatura");
+                if (string.IsNullOrEmpty(b64) || string.IsNullOrEmpty(sig))
+                    return cache ?? Cfg.Local();
+                string bruto = b64 + "|" + sig;
+                // The cache is keyed on the exact stored strings, so verification reruns only when
+                // the registry changes.
+                if (bruto == cacheBruto && cache != null) return cache;
 
-        // ate em branco = sem prazo
-        public bool MarcaLigada() { return Ativa || (Ate > 0 && Programa.Agora >= Ate); }
-
-        static int Faixa(long v, int min, int max, int padrao) {
-            // Out of range gives the default, not the clamped value. For example, opacity 80 with
-            // range 5–60 becomes 5.
-            return v >= min && v <= max ? (int)v : padrao;
+                string erro;
+                var c = Validar(b64, sig, out erro);
+                if (c == null) {
+                    // The same rejected blob is reported once. A different bad blob reports again.
+                    if (bruto != ultimoErro) {
+                        ultimoErro = bruto;   // registra uma vez, nao a cada ciclo
+                        Log.Gravar("configuração guardada inválida (" + erro + "); mantendo a anterior");
+                        Eventos.Registrar("config_rejeitada", -1, null, new Dictionary<string, object> { { "motivo", "registro adulterado: " + erro } });
+                    }
+                    return cache ?? Cfg.Local();
+                }
+                cacheBruto = bruto; cache = c;
+                return c;
+            }
         }
 
-        public static Cfg Local() {
-            var c = new Cfg();
-            c.Opacidade = Faixa(Reg.LerLocal("Opacidade", 5), 5, 60, 5);
-            int f = Reg.LerLocal("TamanhoFonte", 0);
-            // Font 0 means automatic. Values outside 10–200 also become automatic.
-            c.Fonte = f == 0 ? 0 : Faixa(f, 10, 200, 0);
-            return c;
-        }
-
-        // Campos enviados pelo servidor. Todo campo que chega da rede e limitado aqui.
-        public static Cfg Interpretar(byte[] dados, string pcId, out string erro) {
+        // So interpreta config ja verificada (assinatura + pc).
+        public static Cfg Validar(string brutoB64, string sigB64, out string erro) {
             erro = null;
-            var doc = Json.Ler(Encoding.UTF8.GetString(dados));
-            // Only schema version 1 is accepted. Any other value, or a missing value, is rejected
-            // as "formato".
-            if (doc == null || Json.Num(doc, "v", 0) != 1) { erro = "formato"; return null; }
-            // A config signed for another machine's Id is refused, so a valid signed blob cannot
-            // be copied between computers.
-            if (!string.Equals(Json.Str(doc, "pc"), pcId, StringComparison.OrdinalIgnoreCase)) {
-                erro = "configuracao de outro computador"; return null;
-            }
-            var m = Json.Obj(doc, "marca");
-            var se = Json.Obj(doc, "sessao");
-            var ag = Json.Obj(doc, "agente");
-            if (m == null) { erro = "sem marca"; return null; }
-
-            var c = new Cfg();
-            c.DoServidor = true;
-            c.Versao = Json.Num(doc, "versao", 0);
-            c.Emitido = Json.Num(doc, "emitido", 0);
-            c.Ativa = Json.Bool(m, "ativa", true);
-            c.Ate = Json.Num(m, "ate", 0);
-            c.Opacidade = Faixa(Json.Num(m, "opacidade", 5), 5, 60, 5);
-            long ff = Json.Num(m, "fonte", 0);
-            c.Fonte = ff == 0 ? 0 : Faixa(ff, 10, 200, 0);
-            c.Densidade = Faixa(Json.Num(m, "densidade", 100), 50, 200, 100);
-            string extra = Json.Str(m, "textoExtra") ?? "";
-            // Control characters are stripped and the text is capped at 40 characters, so the
-            // overlay text cannot be stretched or hold line breaks.
-            c.TextoExtra = new string(extra.Where(ch => !char.IsControl(ch)).Take(40).ToArray());
-            if (se != null) {
-                // Any mode other than exactly "encerrar" falls back to "registrar".
-                c.SessaoModo = Json.Str(se, "modo") == "encerrar" ? "encerrar" : "registrar";
-                c.SessaoMinutos = Faixa(Json.Num(se, "minutos", 30), 5, 1440, 30);
-                c.BloquearTroca = Json.Bool(se, "bloquearTroca", false);
-            }
-            if (ag != null) {
-                c.Intervalo = Faixa(Json.Num(ag, "intervalo", 120), 15, 600, 120);
-                var at = Json.Obj(ag, "atualizacao");
-                string av = Json.Str(at, "versao");
-                string ash = Json.Str(at, "sha256");
-                Version vtmp;
-                // An update is taken only with a parseable version and a 64-hex-digit SHA-256.
-                // Otherwise both fields stay null.
-                if (av != null && ash != null && Version.TryParse(av, out vtmp)
-                    && ash.Length == 64 && ash.All(Uri.IsHexDigit)) {
-                    c.AtualizaVersao = av;
-                    c.AtualizaSha = ash.ToUpperInvariant();
-                }
-            }
-            var p = Json.Obj(doc, "print");
-            if (p != null) {
-                long op = Json.Num(p, "opacidade", 15);
-                // 0 explicitly turns the screenshot watermark off. Other values outside 5–60
-                // revert to 15.
-                c.OpacidadePrint = op == 0 ? 0 : Faixa(op, 5, 60, 15);
-                c.PrintSegundos = Faixa(Json.Num(p, "segundos", 5), 2, 30, 5);
-                c.PrintRegistrar = Json.Bool(p, "registrar", true);
-            }
-            return c;
+            byte[] bruto, sig;
+            try { bruto = Convert.FromBase64String(brutoB64); sig = Convert.FromBase64String(sigB64); }
+            catch { erro = "base64"; return null; }
+            // The public key comes from the protected registry key. A missing key makes every
+            // config fail verification.
+            if (!Assinatura.Verificar(bruto, sig, Reg.Ler("ChavePublica"))) { erro = "assinatura invalida"; return null; }
+            return Cfg.Interpretar(bruto, Reg.Id(), out erro);
         }
-    }
 
-    // Verificacao RSA-SHA256 (PKCS#1) com a chave publica em JSON (n e e em base64).
-    static class Assinatura {
-        public static bool Verificar(byte[] dados, byte[] assinatura, string chavePublicaJson) {
-            var j = Json.Ler(chavePublicaJson ?? "");
-            if (j == null || Json.Str(j, "n") == null || Json.Str(j, "e") == null) return false;
-            try {
-                using (var rsa = new RSACng()) {
-                    var p = new RSAParameters {
-                        Modulus = Convert.FromBase64String(Json.Str(j, "n")),
-                        Exponent = Convert.FromBase64String(Json.Str(j, "e"))
-                    };
-                    // A 256-byte modulus equals 2048 bits. Smaller keys are refused before import.
-                    if (p.Modulus.Length < 256) return false;   // chave abaixo de 2048 bits = recusa
-                    rsa.ImportParameters(p);
-                    return rsa.VerifyData(dados, assinatura, HashAlgorithmName.SHA256,
-                        RSASignaturePadding.Pkcs1);
-                }
-            } catch { return false; }
+        public static Cfg Aplicar(string brutoB64, string sigB64, out string erro) {
+            var c = Validar(brutoB64, sigB64, out erro);
+            if (c == null) return null;
+            long maior = Reg.LerLong("MaiorEmitido", 0);
+            // This is replay protection. An issue time older than the highest seen by over 600 s
+            // is refused. For example, with 1000 stored, 400 is rejected and 400 to 999 pass.
+            if (c.Emitido < maior - 600) { erro = "configuracao antiga (repeticao)"; return null; } // tolera 10 min de desvio
+            Reg.Gravar("ConfigAssinada", brutoB64);
+            Reg.Gravar("ConfigAssinatura", sigB64);
+            // The high-water mark only moves forward. An accepted older config does not lower it.
+            if (c.Emitido > maior) Reg.Gravar("MaiorEmitido", c.Emitido.ToString());
+            return c;
         }
     }
 }
