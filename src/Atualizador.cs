@@ -56,7 +56,7 @@ namespace TieMark
         public static void Avaliar(Cfg c, Func<bool> parar)
         {
             if (c == null || c.AtualizaVersao == null
-                || !MaisNova(c.AtualizaVersao, "0.6.0") || Bloqueada(c.AtualizaVersao)) return;
+                || !MaisNova(c.AtualizaVersao, Programa.Versao) || Bloqueada(c.AtualizaVersao)) return;
             // Only one update thread runs at a time. A second call while one is running returns
             // without doing anything, and the flag is reset in the finally block.
             if (Interlocked.CompareExchange(ref rodando, 1, 0) != 0) return;
@@ -69,7 +69,7 @@ namespace TieMark
                     Log.Gravar("atualização para v" + versao + " falhou: " + e.Message);
                     Eventos.Registrar("atualizacao_falhou", -1, null,
                         new System.Collections.Generic.Dictionary<string, object> {
-                            { "de", "0.6.0" }, { "para", versao },
+                            { "de", Programa.Versao }, { "para", versao },
                             { "etapa", "download" }, { "motivo", e.Message } });
                 }
                 finally { Interlocked.Exchange(ref rodando, 0); }
@@ -94,7 +94,7 @@ namespace TieMark
             Cfg c = Configuracao.Atual();
             // The delay can span many minutes, so the offer is compared again against a fresh
             // configuration; a withdrawn or replaced version stops here without any download.
-            if (c.AtualizaVersao != versao || !MaisNova(versao, "0.6.0")) return;
+            if (c.AtualizaVersao != versao || !MaisNova(versao, Programa.Versao)) return;
 
             string url = Reg.Ler("Servidor"), token = Reg.Ler("Token");
             if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(token)) return;
@@ -119,7 +119,7 @@ namespace TieMark
                 Reg.Gravar("AtualizacaoFalhou", versao + "|" + Programa.Agora);
                 Eventos.Registrar("atualizacao_falhou", -1, null,
                     new System.Collections.Generic.Dictionary<string, object> {
-                        { "de", "0.6.0" }, { "para", versao }, { "etapa", "assinatura" },
+                        { "de", Programa.Versao }, { "para", versao }, { "etapa", "assinatura" },
                         { "motivo", "SHA-256 do arquivo baixado não confere com o assinado" } });
                 Log.Gravar("arquivo baixado NÃO confere com o SHA-256 assinado: descartado");
                 return;
@@ -129,7 +129,7 @@ namespace TieMark
             Reg.Gravar("AtualizacaoTentada", versao + "|" + Programa.Agora);
             Eventos.Registrar("atualizacao_iniciada", -1, null,
                 new System.Collections.Generic.Dictionary<string, object> {
-                    { "de", "0.6.0" }, { "para", versao } });
+                    { "de", Programa.Versao }, { "para", versao } });
             // Pushes the start event out now, because the service may be replaced before its next
             // regular send.
             Eventos.EnviarAgora(5000);
@@ -150,9 +150,9 @@ namespace TieMark
             if (!admin) return 3;
             // This executable is the new version, so it installs only when the service asked for
             // exactly this version. Otherwise it exits with code 4 and changes nothing.
-            if (versaoEsperada != "0.6.0")
+            if (versaoEsperada != Programa.Versao)
             {
-                Log.Gravar("/atualizar: versão esperada " + versaoEsperada + " mas sou 0.6.0");
+                Log.Gravar("/atualizar: versão esperada " + versaoEsperada + " mas sou " + Programa.Versao);
                 return 4;
             }
             string dir = Programa.PastaInstalacao;
@@ -168,9 +168,9 @@ namespace TieMark
                 if (rc != 0) throw new Exception("instalador devolveu " + rc);
                 // Polls for up to about 45 s for the new service to write its own version into the
                 // registry, which is the confirmation the installer waits for.
-                for (int i = 0; i < 45 && Reg.Ler("VersaoInstalada") != "0.6.0"; i++)
+                for (int i = 0; i < 45 && Reg.Ler("VersaoInstalada") != Programa.Versao; i++)
                     Thread.Sleep(1000);
-                if (Reg.Ler("VersaoInstalada") != "0.6.0")
+                if (Reg.Ler("VersaoInstalada") != Programa.Versao)
                     throw new Exception("o serviço novo não confirmou a versão");
                 // Dar 20 s ao serviço novo antes de declarar vitória: se ele
                 // cair logo depois de subir, a restauração ainda é executada aqui.
@@ -179,7 +179,7 @@ namespace TieMark
                 // Success clears the failure mark, so a later offer is not blocked by an earlier
                 // failure.
                 Reg.Gravar("AtualizacaoFalhou", null);
-                Log.Gravar("atualizado sozinho de v" + versaoAntes + " para v0.6.0");
+                Log.Gravar("atualizado sozinho de v" + versaoAntes + " para v" + Programa.Versao);
                 return 0;
             }
             catch (Exception e)
@@ -187,10 +187,10 @@ namespace TieMark
                 Log.Gravar("atualização falhou (" + e.Message + "); voltando para a versão anterior");
                 // The mark uses the version this installer carries, which is the same version
                 // string the service checks in Bloqueada.
-                Reg.Gravar("AtualizacaoFalhou", "0.6.0|" + Programa.Agora);
+                Reg.Gravar("AtualizacaoFalhou", Programa.Versao + "|" + Programa.Agora);
                 Eventos.Registrar("atualizacao_falhou", -1, null,
                     new System.Collections.Generic.Dictionary<string, object> {
-                        { "de", versaoAntes }, { "para", "0.6.0" },
+                        { "de", versaoAntes }, { "para", Programa.Versao },
                         { "etapa", "instalacao" }, { "motivo", e.Message } });
                 // An error during restore is only logged, and exit code 5 is returned either way.
                 try { Instalador.Restaurar(exeAnterior, exeAtual); }

@@ -60,22 +60,22 @@ namespace TieMark
             // Antes de qualquer coisa: endurece as pastas contra não-administrador.
             try { Seguranca.ProtegerPastas(); Reg.Proteger(); }
             catch (Exception e) { Log.Gravar("proteger pastas/registro: " + e.Message); }
-            Log.Gravar("serviço iniciado (v0.6.0)");
+            Log.Gravar("serviço iniciado (v" + Programa.Versao + ")");
 
             DetectarLacuna();
 
             // An upgrade event is raised only when a different earlier version was recorded. A
             // first install (null) raises none.
             string antes = Reg.Ler("VersaoInstalada");
-            if (antes != null && antes != "0.6.0")
-                Eventos.Registrar("atualizado", -1, null, new Dictionary<string, object> { { "de", antes }, { "para", "0.6.0" } });
-            Reg.Gravar("VersaoInstalada", "0.6.0");
+            if (antes != null && antes != Programa.Versao)
+                Eventos.Registrar("atualizado", -1, null, new Dictionary<string, object> { { "de", antes }, { "para", Programa.Versao } });
+            Reg.Gravar("VersaoInstalada", Programa.Versao);
             // Começou a rodar: qualquer "desligamento limpo" antigo deixa de valer.
             Reg.Gravar("DesligamentoLimpo", null);
             Reg.Gravar("ParadaAutorizada", null);
             Reg.Gravar("MotivoParada", null);
 
-            Eventos.Registrar("servico_iniciado", -1, null, new Dictionary<string, object> { { "versao", "0.6.0" } });
+            Eventos.Registrar("servico_iniciado", -1, null, new Dictionary<string, object> { { "versao", Programa.Versao } });
             laco = new Thread(Laco) { IsBackground = true, Name = "sessoes" };
             sinal = new Thread(LacoSinal) { IsBackground = true, Name = "sinal" };
             laco.Start();
@@ -383,7 +383,7 @@ namespace TieMark
                             var cfg = Configuracao.Atual();
                             var eventos = Eventos.Retirar(200);
                             var body = new Dictionary<string, object>();
-                            body["versao"] = "0.6.0";
+                            body["versao"] = Programa.Versao;
                             body["configAplicada"] = cfg.Versao;
                             body["marcaAtiva"] = cfg.MarcaLigada();        // se a política prevê a marca (não o que está desenhando)
                             body["uptime"] = (long)(Nativo.GetTickCount64() / 1000);

@@ -40,7 +40,7 @@ namespace TieMark
             req.Method = "POST";
             req.ContentType = "application/json";
             req.Accept = "application/json";
-            req.UserAgent = "TieMark/0.6.0";
+            req.UserAgent = "TieMark/" + Programa.Versao;
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
             // Every call opens a fresh connection, so the certificate callback set below runs for
@@ -113,7 +113,7 @@ namespace TieMark
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(baseUrl.TrimEnd('/') + "/agente/v1/download");
             req.Method = "POST";
             req.ContentType = "application/json";
-            req.UserAgent = "TieMark/0.6.0";
+            req.UserAgent = "TieMark/" + Programa.Versao;
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
             req.KeepAlive = false;
@@ -235,7 +235,7 @@ namespace TieMark
                 {"chave", chave}, {"guid", Reg.Id()},
                 {"nome", Environment.MachineName},
                 {"dominio", Dominio()}, {"so", NomeSo()},
-                {"versao", "0.6.0"}
+                {"versao", Programa.Versao}
             };
             int status;
             // No token yet, hence null. The 20 s timeout covers both connect and read.
