@@ -17,7 +17,7 @@ namespace TieMark
     //     ou de 24 horas depois de uma falha.
     static class Atualizador
     {
-        const long MaxBytes = 20L * 1024 * 1024;
+        public const long MaxBytes = 20L * 1024 * 1024;
         static int rodando;
 
         static string Pasta { get { return Path.Combine(Programa.PastaDados, "atualizacao"); } }

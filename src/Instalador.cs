@@ -29,7 +29,7 @@ namespace TieMark
         private static ServiceController Servico()
         {
             foreach (var s in ServiceController.GetServices())
-                if (s.ServiceName.Equals("TieMark", StringComparison.OrdinalIgnoreCase)) return s;
+                if (s.ServiceName.Equals(Programa.NomeServico, StringComparison.OrdinalIgnoreCase)) return s;
             return null;
         }
 
@@ -119,19 +119,19 @@ namespace TieMark
             // passed to the service as a single argument followed by /servico.
             string binpath = "binPath= \"\\\"" + exe + "\\\" /servico\"";
             string criar = Servico() == null
-                ? Seguranca.Rodar("sc.exe", "create TieMark " + binpath + " start= auto DisplayName= \"TieMark - Marca d'agua (PrireVel)\"")
-                : Seguranca.Rodar("sc.exe", "config TieMark " + binpath + " start= auto");
+                ? Seguranca.Rodar("sc.exe", "create " + Programa.NomeServico + " " + binpath + " start= auto DisplayName= \"" + Programa.NomeExibicao + "\"")
+                : Seguranca.Rodar("sc.exe", "config " + Programa.NomeServico + " " + binpath + " start= auto");
             Log.Gravar("sc: " + criar);
-            Seguranca.Rodar("sc.exe", "description TieMark \"Marca d'agua de identificacao na tela (usuario, PC, data/hora). PrireVel.\"");
+            Seguranca.Rodar("sc.exe", "description " + Programa.NomeServico + " \"Marca d'agua de identificacao na tela (usuario, PC, data/hora). PrireVel.\"");
             // The failure actions restart the service after 5 s, 5 s and 10 s. The failure count
             // resets after 86400 s, which is one day.
-            Seguranca.Rodar("sc.exe", "failure TieMark reset= 86400 actions= restart/5000/restart/5000/restart/10000");
+            Seguranca.Rodar("sc.exe", "failure " + Programa.NomeServico + " reset= 86400 actions= restart/5000/restart/5000/restart/10000");
             // With failureflag 1, the recovery actions also run when the service stops with a
             // non-zero exit code, not only when it crashes.
-            Seguranca.Rodar("sc.exe", "failureflag TieMark 1");
+            Seguranca.Rodar("sc.exe", "failureflag " + Programa.NomeServico + " 1");
             // The security descriptor is applied last, after create/config and the failure
             // settings have been written.
-            Seguranca.Rodar("sc.exe", "sdset TieMark " + Sddl);
+            Seguranca.Rodar("sc.exe", "sdset " + Programa.NomeServico + " " + Sddl);
         }
 
         public static void LigarServico()
@@ -158,13 +158,13 @@ namespace TieMark
                 Reg.Gravar("MotivoParada", motivo);
                 // Clears the recovery actions first, otherwise the stop below would be followed by
                 // an automatic restart.
-                Seguranca.Rodar("sc.exe", "failure TieMark reset= 0 actions= \"\"");
+                Seguranca.Rodar("sc.exe", "failure " + Programa.NomeServico + " reset= 0 actions= \"\"");
                 s.Refresh();
                 if (s.Status != ServiceControllerStatus.Stopped)
                 {
                     // 200 is a custom service control code handled by the service itself. Failing
                     // to send it is only logged, and the wait below still runs.
-                    try { s.ExecuteCommand(200); } catch (Exception e) { Log.Gravar("comando de parada: " + e.Message); }
+                    try { s.ExecuteCommand(Programa.ComandoParar); } catch (Exception e) { Log.Gravar("comando de parada: " + e.Message); }
                     try { s.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(25)); }
                     catch
                     {
@@ -376,7 +376,7 @@ namespace TieMark
             // The stop happens after the code check, so a refused code leaves the service running.
             PararAutorizado("desinstalacao");
             try { Reg.AplicarTrocaRapida(false); } catch { }
-            Console.WriteLine(Seguranca.Rodar("sc.exe", "delete TieMark"));
+            Console.WriteLine(Seguranca.Rodar("sc.exe", "delete " + Programa.NomeServico));
             Reg.ApagarTudo();
             try
             {
@@ -508,8 +508,7 @@ namespace TieMark
             if (cfg != null && cfg.AtualizaVersao != null)
             {
                 string tmp = Path.Combine(Path.GetTempPath(), "tiemark-teste-download-" + Guid.NewGuid().ToString("N") + ".exe");
-                // The download is capped at 20971520 bytes, which is 20 MiB.
-                string sha = Servidor.Baixar(serv, pin, token, tmp, 20971520L, 60000, out hs);   // até 20 MB
+                string sha = Servidor.Baixar(serv, pin, token, tmp, Atualizador.MaxBytes, 60000, out hs);   // até 20 MB
                 T(hs == 200 && string.Equals(sha, cfg.AtualizaSha, StringComparison.OrdinalIgnoreCase),
                     "atualização automática: servidor oferece v" + cfg.AtualizaVersao + " e o download confere com o SHA-256 assinado (HTTP " + hs + ")");
                 if (hs == 200)

@@ -46,7 +46,7 @@ namespace TieMark
 
         public Servico()
         {
-            ServiceName = "TieMark";
+            ServiceName = Programa.NomeServico;
             // With CanStop false, the service controller cannot stop the service. The only ways
             // out are shutdown and command 200.
             CanStop = false;
@@ -122,7 +122,7 @@ namespace TieMark
         /// <summary>Desligamento autorizado pelo painel (comando 200).</summary>
         protected override void OnCustomCommand(int comando)
         {
-            if (comando != 200) return;
+            if (comando != Programa.ComandoParar) return;
             // The stop request is accepted only if a stop authorization is found in the registry
             // within the window passed here. A shutdown check at start uses a wider window (1800).
             if (!Reg.ParadaAutorizada(120))
