@@ -68,8 +68,8 @@ namespace TieMark {
             c.Ativa = Json.Bool(m, "ativa", true);
             c.Ate = Json.Num(m, "ate", 0);
             c.Opacidade = Faixa(Json.Num(m, "opacidade", 5), 5, 60, 5);
-            long ff = Json.Num(m, "fonte", 0);
-            c.Fonte = ff == 0 ? 0 : Faixa(ff, 10, 200, 0);
+            long fonte = Json.Num(m, "fonte", 0);
+            c.Fonte = fonte == 0 ? 0 : Faixa(fonte, 10, 200, 0);
             c.Densidade = Faixa(Json.Num(m, "densidade", 100), 50, 200, 100);
             string extra = Json.Str(m, "textoExtra") ?? "";
             // Control characters are stripped and the text is capped at 40 characters, so the

@@ -201,14 +201,14 @@ namespace TieMark
             if (caminho == null)
             {
                 // ordem: embutido no exe > conf ao lado do exe
-                string ao = Path.Combine(Path.GetDirectoryName(Programa.Exe), "tiemark.conf");
+                string aoLado = Path.Combine(Path.GetDirectoryName(Programa.Exe), "tiemark.conf");
                 c = ConfEmbutida();
                 // The conf beside the exe is read only when there is no embedded conf.
-                if (c == null && File.Exists(ao))
-                    c = Json.Ler(File.ReadAllText(ao, Encoding.UTF8));
+                if (c == null && File.Exists(aoLado))
+                    c = Json.Ler(File.ReadAllText(aoLado, Encoding.UTF8));
                 // With no conf source at all, this returns null, meaning local mode. A file beside
                 // the exe that exists but is invalid goes on to the throw below.
-                if (c == null && !File.Exists(ao)) return null;
+                if (c == null && !File.Exists(aoLado)) return null;
             }
             else
             {
@@ -318,7 +318,7 @@ namespace TieMark
             return 0;
         }
 
-        private static string Hex(byte[] b)
+        private static string Sha256Hex(byte[] b)
         {
             using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(b)).Replace("-", "");
         }
@@ -468,7 +468,7 @@ namespace TieMark
             string serv = Json.Str(c, "servidor"), pin = Json.Str(c, "pinSha256");
             string chavePub = Json.Gerar(Json.Obj(c, "chavePublica"));
             int falhas = 0;
-            Action<bool, string> T = delegate(bool ok, string msg)
+            Action<bool, string> conferir = delegate(bool ok, string msg)
             {
                 Console.WriteLine((ok ? "[OK]    " : "[FALHA] ") + msg);
                 if (!ok) falhas++;
@@ -477,54 +477,54 @@ namespace TieMark
             // Registers with a random GUID, so the test appears in the panel as a separate TESTE-
             // PC and never reuses this PC's identity.
             string guid = Guid.NewGuid().ToString();  // PC de teste; nada é gravado no registro local
-            int hs;
-            var rr = new Dictionary<string, object> { { "chave", Json.Str(c, "chave") }, { "guid", guid }, { "nome", "TESTE-" + Environment.MachineName }, { "so", Servidor.NomeSo() }, { "versao", Programa.Versao } };
-            var proto = Servidor.Post(serv, pin, "/agente/v1/registro", rr, null, 15000, out hs);
-            T(hs == 200 && Json.Str(proto, "token") != null, "registro no painel (HTTP " + hs + ")");
+            int status;
+            var pedidoRegistro = new Dictionary<string, object> { { "chave", Json.Str(c, "chave") }, { "guid", guid }, { "nome", "TESTE-" + Environment.MachineName }, { "so", Servidor.NomeSo() }, { "versao", Programa.Versao } };
+            var respRegistro = Servidor.Post(serv, pin, "/agente/v1/registro", pedidoRegistro, null, 15000, out status);
+            conferir(status == 200 && Json.Str(respRegistro, "token") != null, "registro no painel (HTTP " + status + ")");
             // Without a token, none of the later steps can run, so the test stops after the first
             // failure here.
-            if (hs != 200) return 1;
-            string token = Json.Str(proto, "token");
+            if (status != 200) return 1;
+            string token = Json.Str(respRegistro, "token");
             var sinal = new Dictionary<string, object>
             {
                 { "versao", Programa.Versao },
                 { "sessoes", new object[] { new Dictionary<string, object> { { "id", 1 }, { "usuario", Environment.UserName }, { "estado", "ativa" }, { "marca", true } } } },
                 { "eventos", new object[] { new Dictionary<string, object> { { "tipo", "servico_iniciado" }, { "em", Programa.Agora } } } }
             };
-            var ss = Servidor.Post(serv, pin, "/agente/v1/sinal", sinal, token, 15000, out hs);
-            T(hs == 200 && Json.Str(ss, "config") != null, "sinal aceito (HTTP " + hs + ")");
+            var respSinal = Servidor.Post(serv, pin, "/agente/v1/sinal", sinal, token, 15000, out status);
+            conferir(status == 200 && Json.Str(respSinal, "config") != null, "sinal aceito (HTTP " + status + ")");
             // Without the signed config, none of the checks below can run.
-            if (hs != 200 || Json.Str(ss, "config") == null) return 1;
-            var cfgBytes = Convert.FromBase64String(Json.Str(ss, "config"));
-            var sig = Convert.FromBase64String(Json.Str(ss, "assinatura"));
-            T(Assinatura.Verificar(cfgBytes, sig, chavePub), "assinatura RSA do servidor confere no .NET (RSACng)");
+            if (status != 200 || Json.Str(respSinal, "config") == null) return 1;
+            var cfgBytes = Convert.FromBase64String(Json.Str(respSinal, "config"));
+            var sig = Convert.FromBase64String(Json.Str(respSinal, "assinatura"));
+            conferir(Assinatura.Verificar(cfgBytes, sig, chavePub), "assinatura RSA do servidor confere no .NET (RSACng)");
             string mot;
             Cfg cfg = Cfg.Interpretar(cfgBytes, guid, out mot);
-            T(cfg != null, "configuração interpretada: " + (cfg == null ? mot : "marca " + (cfg.MarcaLigada() ? "ligada" : "desligada") + ", opacidade " + cfg.Opacidade + "%, versão " + cfg.Versao));
+            conferir(cfg != null, "configuração interpretada: " + (cfg == null ? mot : "marca " + (cfg.MarcaLigada() ? "ligada" : "desligada") + ", opacidade " + cfg.Opacidade + "%, versão " + cfg.Versao));
             // The same signed bytes, interpreted with a different GUID, must be refused. This
             // proves the config is bound to the PC.
-            T(Cfg.Interpretar(cfgBytes, Guid.NewGuid().ToString(), out mot) == null, "configuração de outro PC é recusada (" + mot + ")");
+            conferir(Cfg.Interpretar(cfgBytes, Guid.NewGuid().ToString(), out mot) == null, "configuração de outro PC é recusada (" + mot + ")");
             // atualização automática: o download oferecido tem que bater com o SHA-256 assinado
             if (cfg != null && cfg.AtualizaVersao != null)
             {
                 string tmp = Path.Combine(Path.GetTempPath(), "tiemark-teste-download-" + Guid.NewGuid().ToString("N") + ".exe");
-                string sha = Servidor.Baixar(serv, pin, token, tmp, Atualizador.MaxBytes, 60000, out hs);   // até 20 MB
-                T(hs == 200 && string.Equals(sha, cfg.AtualizaSha, StringComparison.OrdinalIgnoreCase),
-                    "atualização automática: servidor oferece v" + cfg.AtualizaVersao + " e o download confere com o SHA-256 assinado (HTTP " + hs + ")");
-                if (hs == 200)
+                string sha = Servidor.Baixar(serv, pin, token, tmp, Atualizador.MaxBytes, 60000, out status);   // até 20 MB
+                conferir(status == 200 && string.Equals(sha, cfg.AtualizaSha, StringComparison.OrdinalIgnoreCase),
+                    "atualização automática: servidor oferece v" + cfg.AtualizaVersao + " e o download confere com o SHA-256 assinado (HTTP " + status + ")");
+                if (status == 200)
                 {
                     // adulteração em 1 bit tem que derrubar o SHA: o PC descarta e segue sem atualizar
                     byte[] bad = File.ReadAllBytes(tmp);
                     // Flips the lowest bit of the middle byte. Any single-bit change must produce
                     // a different SHA-256.
                     bad[bad.Length / 2] ^= 1;
-                    T(!string.Equals(Hex(bad), cfg.AtualizaSha, StringComparison.OrdinalIgnoreCase),
+                    conferir(!string.Equals(Sha256Hex(bad), cfg.AtualizaSha, StringComparison.OrdinalIgnoreCase),
                         "1 bit alterado no exe baixado derruba o SHA-256 (o PC descartaria)");
                 }
                 try { File.Delete(tmp); } catch { }
                 // Checks both directions of the version comparison: 0.0.1 must not be newer and
                 // 99.0.0 must be.
-                T(!Atualizador.MaisNova("0.0.1", Programa.Versao) && Atualizador.MaisNova("99.0.0", Programa.Versao),
+                conferir(!Atualizador.MaisNova("0.0.1", Programa.Versao) && Atualizador.MaisNova("99.0.0", Programa.Versao),
                     "só atualiza para versão MAIOR (sem voltar versão por engano)");
             }
             else
@@ -532,15 +532,15 @@ namespace TieMark
             // 1 bit alterado nos bytes assinados tem que derrubar o RSA
             var falsoBits = (byte[])cfgBytes.Clone();
             falsoBits[falsoBits.Length / 2] ^= 1;
-            T(!Assinatura.Verificar(falsoBits, sig, chavePub), "1 bit alterado na configuração derruba a assinatura");
+            conferir(!Assinatura.Verificar(falsoBits, sig, chavePub), "1 bit alterado na configuração derruba a assinatura");
             // assinatura de outra chave (por ex. um painel que não é deste PC) também é recusada
-            T(!Assinatura.Verificar(cfgBytes, sig, Json.Gerar(new Dictionary<string, object> { { "n", Convert.ToBase64String(new byte[384]) }, { "e", "AQAB" } })),
+            conferir(!Assinatura.Verificar(cfgBytes, sig, Json.Gerar(new Dictionary<string, object> { { "n", Convert.ToBase64String(new byte[384]) }, { "e", "AQAB" } })),
                 "assinatura não confere com outra chave");
             // token errado é recusado (PC de mentira)
-            Servidor.Post(serv, pin, "/agente/v1/sinal", sinal, "token-falso-" + new string('x', 40), 15000, out hs);
+            Servidor.Post(serv, pin, "/agente/v1/sinal", sinal, "token-falso-" + new string('x', 40), 15000, out status);
             // A made-up token must be rejected with exactly 401. Any other status counts as a
             // failure.
-            T(hs == 401, "token falso recusado (HTTP " + hs + ")");
+            conferir(status == 401, "token falso recusado (HTTP " + status + ")");
             Console.WriteLine(falhas == 0 ? "TUDO CERTO" : falhas + " FALHA(S)");
             return falhas == 0 ? 0 : 1;
         }

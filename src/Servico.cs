@@ -530,11 +530,11 @@ namespace TieMark
             return lista;
         }
 
-        private static string Usuario(int sid)
+        private static string Usuario(int sessao)
         {
             IntPtr p;
             int bytes;
-            if (!Nativo.WTSQuerySessionInformation(IntPtr.Zero, sid, WTSUserName, out p, out bytes))
+            if (!Nativo.WTSQuerySessionInformation(IntPtr.Zero, sessao, WTSUserName, out p, out bytes))
                 return null;
             try { return Marshal.PtrToStringUni(p); }
             finally { Nativo.WTSFreeMemory(p); }
@@ -543,7 +543,7 @@ namespace TieMark
         /// <summary>
         /// Sobe o mesmo TieMark.exe, mas na sessão do usuário, com token restrito.
         /// </summary>
-        private static Filho Abrir(int sid, string usuario)
+        private static Filho Abrir(int sessao, string usuario)
         {
             IntPtr primario = IntPtr.Zero, duplicado = IntPtr.Zero, restrito = IntPtr.Zero;
             try
@@ -564,7 +564,7 @@ namespace TieMark
                 else
                     Log.Gravar("CreateRestrictedToken falhou " + Marshal.GetLastWin32Error() + "; usando token normal");
                 // Coloca o token na sessão do usuário.
-                int idSessao = sid;
+                int idSessao = sessao;
                 // Changing TokenSessionId requires the TCB privilege, which the service process
                 // has. If this fails, nothing is started.
                 if (!Nativo.SetTokenInformation(token, 12 /*TokenSessionId*/, ref idSessao, 4))
@@ -580,7 +580,7 @@ namespace TieMark
                 Nativo.PROCESS_INFORMATION pi;
                 if (!Nativo.CreateProcessAsUser(token, exe, linha, IntPtr.Zero, IntPtr.Zero, false,
                         0x08000000 /*CREATE_NO_WINDOW*/, IntPtr.Zero, Path.GetDirectoryName(exe), ref si, out pi))
-                { Log.Gravar("CreateProcessAsUser falhou na sessão " + sid + ": " + Marshal.GetLastWin32Error()); return null; }
+                { Log.Gravar("CreateProcessAsUser falhou na sessão " + sessao + ": " + Marshal.GetLastWin32Error()); return null; }
                 // Only the process handle is kept. It is closed later in Verificar or Encerrar.
                 Nativo.CloseHandle(pi.hThread);
                 return new Filho { Processo = pi.hProcess, Pid = pi.dwProcessId, Usuario = usuario };
