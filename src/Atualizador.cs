@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
@@ -68,7 +69,7 @@ namespace TieMark
                 {
                     Log.Gravar("atualização para v" + versao + " falhou: " + e.Message);
                     Eventos.Registrar("atualizacao_falhou", -1, null,
-                        new System.Collections.Generic.Dictionary<string, object> {
+                        new Dictionary<string, object> {
                             { "de", Programa.Versao }, { "para", versao },
                             { "etapa", "download" }, { "motivo", e.Message } });
                 }
@@ -118,7 +119,7 @@ namespace TieMark
                 try { File.Delete(ExeNovo); } catch { }
                 Reg.Gravar("AtualizacaoFalhou", versao + "|" + Programa.Agora);
                 Eventos.Registrar("atualizacao_falhou", -1, null,
-                    new System.Collections.Generic.Dictionary<string, object> {
+                    new Dictionary<string, object> {
                         { "de", Programa.Versao }, { "para", versao }, { "etapa", "assinatura" },
                         { "motivo", "SHA-256 do arquivo baixado não confere com o assinado" } });
                 Log.Gravar("arquivo baixado NÃO confere com o SHA-256 assinado: descartado");
@@ -128,7 +129,7 @@ namespace TieMark
             // reports back, the same version is not fetched again for 6 hours.
             Reg.Gravar("AtualizacaoTentada", versao + "|" + Programa.Agora);
             Eventos.Registrar("atualizacao_iniciada", -1, null,
-                new System.Collections.Generic.Dictionary<string, object> {
+                new Dictionary<string, object> {
                     { "de", Programa.Versao }, { "para", versao } });
             // Pushes the start event out now, because the service may be replaced before its next
             // regular send.
@@ -189,7 +190,7 @@ namespace TieMark
                 // string the service checks in Bloqueada.
                 Reg.Gravar("AtualizacaoFalhou", Programa.Versao + "|" + Programa.Agora);
                 Eventos.Registrar("atualizacao_falhou", -1, null,
-                    new System.Collections.Generic.Dictionary<string, object> {
+                    new Dictionary<string, object> {
                         { "de", versaoAntes }, { "para", Programa.Versao },
                         { "etapa", "instalacao" }, { "motivo", e.Message } });
                 // An error during restore is only logged, and exit code 5 is returned either way.

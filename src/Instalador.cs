@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
+using Microsoft.Win32;
 
 namespace TieMark
 {
@@ -21,9 +23,7 @@ namespace TieMark
 
         private static bool Admin()
         {
-            var id = System.Security.Principal.WindowsIdentity.GetCurrent();
-            return (new System.Security.Principal.WindowsPrincipal(id))
-                .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+            return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
         }
 
         private static ServiceController Servico()
@@ -84,8 +84,7 @@ namespace TieMark
         {
             try
             {
-                using (var hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(
-                    Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
+                using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
                     using (var cv = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                     {

@@ -22,7 +22,7 @@ namespace TieMark
 
         class Filho
         {
-            public System.IntPtr Processo;
+            public IntPtr Processo;
             public int Pid;
             public string Usuario;
         }
@@ -301,7 +301,7 @@ namespace TieMark
                     if (min < cfg.SessaoMinutos) continue;
                     string usuario;
                     usuariosSessao.TryGetValue(p.Key, out usuario);
-                    if (Nativo.WTSLogoffSession(System.IntPtr.Zero, p.Key, false))
+                    if (Nativo.WTSLogoffSession(IntPtr.Zero, p.Key, false))
                         Eventos.Registrar("sessao_encerrada", p.Key, usuario,
                             new Dictionary<string, object> { { "minutosDesconectada", (int)min }, { "politica", cfg.SessaoMinutos } });
                     else

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Microsoft.Win32;
 
 namespace TieMark
 {
@@ -196,11 +197,10 @@ namespace TieMark
             {
                 // The 64-bit view is forced so a 32-bit process reads the real key and not the
                 // WOW64 copy.
-                using (Microsoft.Win32.RegistryKey raiz = Microsoft.Win32.RegistryKey.OpenBaseKey(
-                           Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
-                using (Microsoft.Win32.RegistryKey chave = raiz.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                using (RegistryKey raiz = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey chave = raiz.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                 {
-                    string nome = ((chave.GetValue("ProductName") ?? "Windows").ToString());
+                    string nome = (chave.GetValue("ProductName") ?? "Windows").ToString();
                     object build = chave.GetValue("CurrentBuildNumber");
                     // Windows 11 still reports "Windows 10" in ProductName, so the build number
                     // decides. Example: build 22631 becomes "Windows 11". A non-numeric build
