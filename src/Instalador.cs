@@ -78,7 +78,6 @@ namespace TieMark
             catch { return null; }
         }
 
-        // Compatibilidade.
         // Retorna null quando pode instalar; senão a mensagem do que impede.
         public static string Compatibilidade()
         {

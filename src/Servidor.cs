@@ -103,7 +103,7 @@ namespace TieMark
             };
         }
 
-        // baixa o PDF para o arquivo; devolve o sha256 ou null se a resposta não for 200
+        // baixa a atualização para o arquivo; devolve o sha256 ou null se a resposta não for 200
         public static string Baixar(string baseUrl, string pin, string token,
                                     string destino, long maxBytes, int timeoutMs, out int status)
         {
