@@ -104,7 +104,7 @@ namespace TieMark
             {
                 // A última batida é POSTERIOR a quando o sistema julga ter ligado:
                 // o serviço parou sem o sistema reiniciar.
-                Eventos.Registrar("servico_interrompido", -1, null, new Dictionary<string, object> { { "segundos", (agora - ultimo) }, { "ultimoVivo", ultimo } });
+                Eventos.Registrar("servico_interrompido", -1, null, new Dictionary<string, object> { { "segundos", agora - ultimo }, { "ultimoVivo", ultimo } });
             }
             else
                 Eventos.Registrar("desligamento_inesperado", -1, null, new Dictionary<string, object> { { "ultimoVivo", ultimo } });
@@ -347,7 +347,7 @@ namespace TieMark
                     o["usuario"] = s.Usuario;
                     o["estado"] = s.Estado == WTSActive ? "ativa" : "desconectada";
                     // Marca d'água "de pé" só faz sentido na sessão ativa com a marca prevista ligada.
-                    o["marca"] = (s.Estado == WTSActive && vivo && cfg.MarcaLigada());
+                    o["marca"] = s.Estado == WTSActive && vivo && cfg.MarcaLigada();
                     DateTime desde;
                     if (desconectadaDesde.TryGetValue(s.Id, out desde))
                         o["desconectadaMin"] = (int)(DateTime.UtcNow - desde).TotalMinutes;
