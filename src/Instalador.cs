@@ -490,10 +490,11 @@ namespace TieMark
                 { "eventos", new object[] { new Dictionary<string, object> { { "tipo", "servico_iniciado" }, { "em", Programa.Agora } } } }
             };
             var respSinal = Servidor.Post(serv, pin, "/agente/v1/sinal", sinal, token, 15000, out status);
-            conferir(status == 200 && Json.Str(respSinal, "config") != null, "sinal aceito (HTTP " + status + ")");
+            string config = Json.Str(respSinal, "config");
+            conferir(status == 200 && config != null, "sinal aceito (HTTP " + status + ")");
             // Without the signed config, none of the checks below can run.
-            if (status != 200 || Json.Str(respSinal, "config") == null) return 1;
-            var cfgBytes = Convert.FromBase64String(Json.Str(respSinal, "config"));
+            if (status != 200 || config == null) return 1;
+            var cfgBytes = Convert.FromBase64String(config);
             var sig = Convert.FromBase64String(Json.Str(respSinal, "assinatura"));
             conferir(Assinatura.Verificar(cfgBytes, sig, chavePub), "assinatura RSA do servidor confere no .NET (RSACng)");
             string mot;
